@@ -162,6 +162,12 @@ namespace Stubs
                     send(AnswerDelay, Frame(0x2107, ok, new byte[] { Mode, Sleep, Channel, Power }));
                     break;
                 case 0x005F:
+                    // Settings out of range are refused: the form shows them in its lists.
+                    if (data[1] > 1 || data[2] < 4 || data[2] > 17 || data[3] > 2)
+                    {
+                        send(AnswerDelay, Frame(0x205F, new byte[] { 0 }));
+                        break;
+                    }
                     Mode = data[0];
                     Sleep = data[1];
                     Channel = data[2];
