@@ -11,27 +11,47 @@ using Xunit;
 
 namespace SG20Setting.Tests
 {
-    // Drives the real form as a user does: shown on a UI thread with its own
-    // message loop (under Xvfb), its controls found by name.
+    // Drives the real form as a user does: shown on one UI thread with its
+    // own message loop (under Xvfb), its controls found by name.
     sealed class FormDriver : IDisposable
     {
+        static readonly Control ui;
         public readonly SG20Setting Form;
 
-        public FormDriver()
+        static FormDriver()
         {
-            SG20Setting form = null;
-            ManualResetEvent shown = new ManualResetEvent(false);
+            Control control = null;
+            ManualResetEvent ready = new ManualResetEvent(false);
             Thread thread = new Thread(() =>
             {
-                form = new SG20Setting();
-                form.Shown += (s, e) => shown.Set();
-                Application.Run(form);
+                control = new Control();
+                control.CreateControl();
+                IntPtr handle = control.Handle;
+                ready.Set();
+                Application.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
+            ready.WaitOne();
+            ui = control;
+        }
+
+        public FormDriver()
+        {
+            ManualResetEvent shown = new ManualResetEvent(false);
+            Form = (SG20Setting)ui.Invoke((Func<SG20Setting>)(() =>
+            {
+                SG20Setting form = new SG20Setting();
+                form.Shown += (s, e) => shown.Set();
+                form.Show();
+                return form;
+            }));
             Assert.True(shown.WaitOne(30000), "the form did not show");
-            Form = form;
+            // As a user waits for the window to be drawn before a click: the
+            // form's worker threads set its controls without marshalling,
+            // which Mono does not survive while it paints.
+            Ui(() => Form.Refresh());
         }
 
         // The stand-in dongle behind the form's serial port.
@@ -49,14 +69,17 @@ namespace SG20Setting.Tests
             return typeof(SG20Setting).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
         }
 
+        // On the UI thread, through a control of the driver's own: Mono may
+        // drop the form's handle for a moment while the form's worker threads
+        // change it.
         public T Ui<T>(Func<T> get)
         {
-            return (T)Form.Invoke(get);
+            return (T)ui.Invoke(get);
         }
 
         public void Ui(Action act)
         {
-            Form.Invoke(act);
+            ui.Invoke(act);
         }
 
         public T Find<T>(string name) where T : Control
@@ -72,7 +95,7 @@ namespace SG20Setting.Tests
         // Without waiting: a click may open a message box on the UI thread.
         public void Click(string name)
         {
-            Form.BeginInvoke((Action)(() => Find<Button>(name).PerformClick()));
+            ui.BeginInvoke((Action)(() => Find<Button>(name).PerformClick()));
         }
 
         public void Pick(string name, string item)
@@ -115,13 +138,23 @@ namespace SG20Setting.Tests
         public static string Message(int milliseconds)
         {
             Form box = null;
-            Until(() => (box = Application.OpenForms.Cast<Form>().ToArray()
-                .FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null,
-                milliseconds, "a message box");
+            Until(() => (box = OpenMessageBox()) != null, milliseconds, "a message box");
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             box.Invoke((Action)(() => box.Controls.OfType<Button>().First().PerformClick()));
             Until(() => !box.Visible || box.IsDisposed, 5000, "the message box to close");
             return text;
+        }
+
+        static Form OpenMessageBox()
+        {
+            try
+            {
+                return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+            }
+            catch (InvalidOperationException)
+            {
+                return null; // the list changed while it was read: look again
+            }
         }
 
         // 開始 on the dongle's port, then 検索 on the channel; returns when

@@ -169,7 +169,7 @@ namespace SG20Setting.Tests
             using (FormDriver driver = new FormDriver())
             {
                 driver.OpenAndSearch("4");
-                driver.Form.BeginInvoke((Action)(() => driver.Form.Close()));
+                driver.Ui(() => driver.Form.Close());
                 FormDriver.Until(() => driver.Form.IsDisposed, 30000, "the form to close");
                 Assert.False(Board(driver, BoardA).Registered);
             }
