@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// The stand-in's desk and the registry are shared: one test at a time.
+// The registry and the X display are shared: one test at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SG20Setting.Tests
@@ -25,7 +25,6 @@ namespace SG20Setting.Tests
             Thread thread = new Thread(() =>
             {
                 control = new Control();
-                control.CreateControl();
                 IntPtr handle = control.Handle;
                 ready.Set();
                 Application.Run();
