@@ -156,13 +156,19 @@ namespace SG20Setting.Tests
             }
         }
 
-        // 開始 on the dongle's port, then 検索 on the channel; returns when
-        // the first board's version shows.
-        public void OpenAndSearch(string channel)
+        // 開始 on the dongle's port; returns when 検索 can be clicked.
+        public void Open()
         {
             Pick("CmbComPort", "COM3");
             Click("BtnOpen");
             Until(() => Text("TxtMacAdrs") != "" && Ui(() => Find<Button>("BtnParentSetting").Enabled), 15000, "the dongle's MAC");
+        }
+
+        // 開始, then 検索 on the channel; returns when the first board's
+        // version shows.
+        public void OpenAndSearch(string channel)
+        {
+            Open();
             Pick("CmbChannel", channel);
             Click("BtnParentSetting");
             Until(() => Text("TxtFirmup") != "" && Text("TxtMessage") == "", 60000, "the search");

@@ -35,9 +35,7 @@ namespace SG20Setting.Tests
         {
             using (FormDriver driver = new FormDriver())
             {
-                driver.Pick("CmbComPort", "COM3");
-                driver.Click("BtnOpen");
-                FormDriver.Until(() => driver.Text("TxtMacAdrs") != "", 15000, "the MAC");
+                driver.Open();
                 Assert.Equal("00:11:22:33:44:55:66:01", driver.Text("TxtMacAdrs"));
             }
         }
@@ -73,9 +71,7 @@ namespace SG20Setting.Tests
         {
             using (FormDriver driver = new FormDriver())
             {
-                driver.Pick("CmbComPort", "COM3");
-                driver.Click("BtnOpen");
-                FormDriver.Until(() => driver.Ui(() => driver.Find<Button>("BtnParentSetting").Enabled), 15000, "開始");
+                driver.Open();
                 driver.Pick("CmbChannel", "5");
                 driver.Click("BtnParentSetting");
                 Assert.StartsWith("デバイスが見つかりません", FormDriver.Message(120000));
