@@ -41,7 +41,7 @@ namespace Stubs
     public class Dongle
     {
         const uint RequestCode = 0xD0EA83FC;
-        const uint AnswerCode = 0xD0F9EE5D;
+        static readonly byte[] AnswerCode = { 0xD0, 0xF9, 0xEE, 0x5D };
         const int AnswerDelay = 5;
         const int NoticeDelay = 200;
 
@@ -92,26 +92,30 @@ namespace Stubs
             }
             int length = 4 + data.Count;
             byte[] frame = new byte[12 + data.Count];
-            byte[] header = { 0xD0, 0xF9, 0xEE, 0x5D, (byte)(command >> 8), (byte)command, (byte)(length >> 8), (byte)length };
-            header.CopyTo(frame, 0);
+            AnswerCode.CopyTo(frame, 0);
+            frame[4] = (byte)(command >> 8);
+            frame[5] = (byte)command;
+            frame[6] = (byte)(length >> 8);
+            frame[7] = (byte)length;
+            data.CopyTo(frame, 12);
             int headerSum = Sum(frame, 0, 8);
-            int dataSum = Sum(data.ToArray(), 0, data.Count);
+            int dataSum = Sum(frame, 12, data.Count);
             frame[8] = (byte)(headerSum >> 8);
             frame[9] = (byte)headerSum;
             frame[10] = (byte)(dataSum >> 8);
             frame[11] = (byte)dataSum;
-            data.CopyTo(frame, 12);
             return frame;
         }
 
-        Board Find(byte[] bytes, int offset)
+        // The board whose MAC the first 8 bytes hold.
+        Board Find(byte[] bytes)
         {
             foreach (Board board in Boards)
             {
                 bool same = true;
                 for (int i = 0; i < 8; i++)
                 {
-                    same &= board.Mac[i] == bytes[offset + i];
+                    same &= board.Mac[i] == bytes[i];
                 }
                 if (same)
                 {
@@ -199,7 +203,7 @@ namespace Stubs
                     break;
                 case 0x002C:
                 case 0x006A:
-                    Board found = Find(data, 0);
+                    Board found = Find(data);
                     if (found != null)
                     {
                         found.Registered = command == 0x002C;
@@ -234,7 +238,7 @@ namespace Stubs
             byte[] mac = new byte[8];
             Array.Copy(data, 8, mac, 0, 8);
             mac[0] ^= 0x02;
-            Board board = Find(mac, 0);
+            Board board = Find(mac);
             bool reached = board != null && board.Joined && board.Channel == Channel;
             int payloadLength = data[20] << 8 | data[21];
             bool receiving = reached && board.Image != null && board.Image.Count < board.ImageSize;
