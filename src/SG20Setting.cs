@@ -1516,8 +1516,8 @@ namespace SG20Setting
             Data[38] = ParentMac[7];
             byte i;
 
-            byte[] DeviceName = Encoding.UTF8.GetBytes(TxtDeviceName.Text);
-            for (i = 0; i < TxtDeviceName.Text.Length; i++)
+            byte[] DeviceName = Encoding.GetEncoding("Shift-JIS").GetBytes(TxtDeviceName.Text);
+            for (i = 0; i < DeviceName.Length && i < 32; i++)
             {
                 Data[39 + i] = DeviceName[i];
             }

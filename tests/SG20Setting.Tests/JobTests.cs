@@ -104,7 +104,7 @@ namespace SG20Setting.Tests
                 driver.OpenAndSearch("4");
                 driver.Pick("CmbMode", "エンドデバイス");
                 driver.Pick("CmbChildChannel", "4");
-                driver.Ui(() => driver.Find<TextBox>("TxtDeviceName").Text = "DESK-A");
+                driver.Ui(() => driver.Find<TextBox>("TxtDeviceName").Text = "机A");
                 driver.Click("BtnChildSetting");
                 Assert.Equal("設定を変更しました", FormDriver.Message(15000));
 
@@ -112,7 +112,7 @@ namespace SG20Setting.Tests
                 driver.Pick("CmbMacAdrs", BoardA);
                 Assert.Equal("エンドデバイス", driver.Text("CmbMode"));
                 Assert.Equal("4", driver.Text("CmbChildChannel"));
-                Assert.Equal("DESK-A", driver.Text("TxtDeviceName"));
+                Assert.Equal("机A", driver.Text("TxtDeviceName"));
                 Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, Board(driver, BoardA).ParentMac);
             }
         }
