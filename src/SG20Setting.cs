@@ -1422,7 +1422,10 @@ namespace SG20Setting
         private void CmbMacAdrs_SelectedIndexChanged(object sender, EventArgs e)
         {
             CmbMacAdrs_Changed();
-            GetVersion();
+            if (f601ACheck == true)
+            {
+                GetVersion();
+            }
         }
         private void BtnChildSetting_Click(object sender, EventArgs e)
         {

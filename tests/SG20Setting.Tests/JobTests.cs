@@ -57,7 +57,17 @@ namespace SG20Setting.Tests
         {
             using (FormDriver driver = new FormDriver())
             {
-                driver.OpenAndSearch("4");
+                driver.Open();
+                driver.Pick("CmbChannel", "4");
+                driver.Click("BtnParentSetting");
+                // The version is asked for after the board's settings, once
+                // the search has registered the boards, not while it runs.
+                FormDriver.Until(() =>
+                {
+                    bool version = driver.Text("TxtFirmup") != "";
+                    Assert.False(version && driver.Text("CmbMode") == "", "the version was asked for during the search");
+                    return version && driver.Text("TxtMessage") == "";
+                }, 60000, "the search");
                 Assert.Equal(new[] { BoardA }, driver.Items("CmbMacAdrs"));
                 Assert.Equal("中継器", driver.Text("CmbMode"));
                 Assert.Equal("4", driver.Text("CmbChildChannel"));
