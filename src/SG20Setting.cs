@@ -473,7 +473,7 @@ namespace SG20Setting
 
             if ((CmdData.CommandCode != 0x25) && (CmdData.CommandCode != 0xD3))
             {
-                hEvent.WaitOne(5000);
+                bool fAnswer = hEvent.WaitOne(5000);
                 if (CmdData.CommandCode == 0x08)
                 {
                     if (fFirmup == false)
@@ -486,7 +486,7 @@ namespace SG20Setting
                 }
                 else
                 {
-                    fResult = true;
+                    fResult = fAnswer;
                 }
             }
             else
