@@ -1188,6 +1188,10 @@ namespace SG20Setting
                                     {
                                         break;
                                     }
+                                    if ((i / 8) + 1 == bMax601ACount)
+                                    {
+                                        break;
+                                    }
                                 }
                                 if (fResult == true)
                                 {
