@@ -355,6 +355,10 @@ namespace SG20Setting
             {
                 do
                 {
+                    if (i + 12 > index || i + 8 + readbuf[i + 6] * 256 + readbuf[i + 7] > index)
+                    {
+                        break;
+                    }
                     CmdFormat CmdData;
                     CmdData.UniqueCode = (UInt32)(readbuf[i + 0] * 256 * 256 * 256 + readbuf[i + 1] * 256 * 256 + readbuf[i + 2] * 256 + readbuf[i + 3]);
                     CmdData.CommandCode = (UInt16)(readbuf[i + 4] * 256 + readbuf[i + 5]);

@@ -63,6 +63,13 @@ namespace SG20Setting.Tests
             }
         }
 
+        // Bytes from the dongle, handed on by the port as one read.
+        public void Receive(byte[] bytes)
+        {
+            object port = Private("SerialPort");
+            port.GetType().GetMethod("Send", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(port, new object[] { 0, bytes });
+        }
+
         public object Private(string field)
         {
             return typeof(SG20Setting).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
@@ -169,6 +176,11 @@ namespace SG20Setting.Tests
         public void OpenAndSearch(string channel)
         {
             Open();
+            Search(channel);
+        }
+
+        public void Search(string channel)
+        {
             Pick("CmbChannel", channel);
             Click("BtnParentSetting");
             Until(() => Text("TxtFirmup") != "" && Text("TxtMessage") == "", 60000, "the search");

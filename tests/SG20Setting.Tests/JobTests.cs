@@ -41,6 +41,21 @@ namespace SG20Setting.Tests
         }
 
         [Fact]
+        public void A_frame_cut_across_two_reads_does_not_stop_the_dongles_answers()
+        {
+            using (FormDriver driver = new FormDriver())
+            {
+                driver.Open();
+                // A board's join notice, cut after 10 of its 20 bytes.
+                byte[] frame = { 0xD0, 0xF9, 0xEE, 0x5D, 0x60, 0x1A, 0x00, 0x0C, 0x03, 0x9A, 0x02, 0x28, 0x00, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0xC3 };
+                driver.Receive(frame.Take(10).ToArray());
+                driver.Receive(frame.Skip(10).ToArray());
+                driver.Search("4");
+                Assert.Equal("Ver. 1.02", driver.Text("TxtFirmup"));
+            }
+        }
+
+        [Fact]
         public void Open_on_a_port_with_nothing_attached_shows_not_found()
         {
             using (FormDriver driver = new FormDriver())
