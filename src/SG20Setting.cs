@@ -1442,6 +1442,11 @@ namespace SG20Setting
             UInt32 DataLength;
             string str;
 
+            if (CmbMode.SelectedIndex == -1 || CmbChildChannel.SelectedIndex == -1)
+            {
+                MessageBox.Show("動作モードとチャンネルを選択してください");
+                return;
+            }
             GrpParent.Enabled = false;
             GrpChild.Enabled = false;
 

@@ -143,6 +143,28 @@ namespace SG20Setting.Tests
         }
 
         [Fact]
+        public void Setting_a_board_that_did_not_answer_asks_for_its_mode_and_channel()
+        {
+            using (FormDriver driver = new FormDriver())
+            {
+                driver.Ui(() => driver.Find<TextBox>("TxtMaxCount").Text = "2");
+                driver.OpenAndSearch("4");
+                // Board A moves to channel 5, out of the dongle's reach.
+                driver.Pick("CmbChildChannel", "5");
+                driver.Click("BtnChildSetting");
+                Assert.Equal("設定を変更しました", FormDriver.Message(15000));
+                driver.Pick("CmbMacAdrs", BoardB);
+                driver.Pick("CmbMacAdrs", BoardA);
+                Assert.Equal("", driver.Text("CmbMode"));
+
+                driver.Click("BtnChildSetting");
+                Assert.Equal("動作モードとチャンネルを選択してください", FormDriver.Message(15000));
+                Assert.Equal(5, Board(driver, BoardA).Channel);
+                Assert.True(driver.Ui(() => driver.Find<Button>("BtnChildSetting").Enabled && driver.Find<GroupBox>("GrpChild").Enabled));
+            }
+        }
+
+        [Fact]
         public void Firmup_sends_the_file_to_the_board()
         {
             using (FormDriver driver = new FormDriver())
