@@ -86,6 +86,8 @@ namespace SG20Setting
         delegate void SetCmbCallback(ComboBox Cmb, string str1);
         delegate void SetProgCallback(ProgressBar ProgBar, int Val);
         delegate void EnableBtnCallback(Button Btn, bool fEnable);
+        delegate void EnableGrpCallback(GroupBox Grp, bool fEnable);
+        delegate void SetIndexCallback(ComboBox Cmb, int Index);
         private void SetText(TextBox textBox, string text)
         {
             if (textBox.InvokeRequired)
@@ -146,6 +148,30 @@ namespace SG20Setting
             else
             {
                 Btn.Enabled = fEnable;
+            }
+        }
+        private void EnableGrp(GroupBox Grp, bool fEnable)
+        {
+            if (Grp.InvokeRequired)
+            {
+                EnableGrpCallback Delegate = new EnableGrpCallback(EnableGrp);
+                BeginInvoke(Delegate, new object[] { Grp, fEnable });
+            }
+            else
+            {
+                Grp.Enabled = fEnable;
+            }
+        }
+        private void SetIndex(ComboBox Cmb, int Index)
+        {
+            if (Cmb.InvokeRequired)
+            {
+                SetIndexCallback Delegate = new SetIndexCallback(SetIndex);
+                BeginInvoke(Delegate, new object[] { Cmb, Index });
+            }
+            else
+            {
+                Cmb.SelectedIndex = Index;
             }
         }
 
@@ -509,7 +535,7 @@ namespace SG20Setting
             byte[] Data;
             UInt32 DataLength = 0;
 
-            TxtMacAdrs.Text = string.Empty;
+            SetText(TxtMacAdrs, string.Empty);
             Data = new byte[DataLength];
             CmdData = new CmdFormat();
             CmdData.UniqueCode = 0xD0EA83FC;
@@ -518,7 +544,7 @@ namespace SG20Setting
             SerialPort_DataSend(CmdData, Data, DataLength);
             if (readbuf[12] == 1)
             {
-                TxtMacAdrs.Text = string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}:{6:X2}:{7:X2}"
+                SetText(TxtMacAdrs, string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}:{6:X2}:{7:X2}"
                     , readbuf[13]
                     , readbuf[14]
                     , readbuf[15]
@@ -526,7 +552,7 @@ namespace SG20Setting
                     , readbuf[17]
                     , readbuf[18]
                     , readbuf[19]
-                    , readbuf[20]);
+                    , readbuf[20]));
             }
             else
             {
@@ -540,7 +566,7 @@ namespace SG20Setting
             byte[] Data;
             UInt32 DataLength = 0;
 
-            TxtMode.Text = string.Empty;
+            SetText(TxtMode, string.Empty);
             Data = new byte[DataLength];
             CmdData = new CmdFormat();
             CmdData.UniqueCode = 0xD0EA83FC;
@@ -552,31 +578,31 @@ namespace SG20Setting
                 switch (readbuf[13])
                 {
                     case 1:
-                        TxtMode.Text = "PANコーディネータ";
+                        SetText(TxtMode, "PANコーディネータ");
                         break;
                     case 2:
-                        TxtMode.Text = "コーディネータ";
+                        SetText(TxtMode, "コーディネータ");
                         break;
                     case 3:
-                        TxtMode.Text = "エンドデバイス";
+                        SetText(TxtMode, "エンドデバイス");
                         break;
                     case 5:
-                        TxtMode.Text = "Dual";
+                        SetText(TxtMode, "Dual");
                         break;
                     default:
-                        TxtMode.Text = "未設定";
+                        SetText(TxtMode, "未設定");
                         break;
                 }
-                CmbSleep.SelectedIndex = readbuf[14];
+                SetIndex(CmbSleep, readbuf[14]);
                 if (readbuf[15] == 255)
                 {
-                    CmbChannel.SelectedIndex = -1;
+                    SetIndex(CmbChannel, -1);
                 }
                 else
                 {
-                    CmbChannel.SelectedIndex = readbuf[15] - 4;
+                    SetIndex(CmbChannel, readbuf[15] - 4);
                 }
-                CmbPower.SelectedIndex = readbuf[16];
+                SetIndex(CmbPower, readbuf[16]);
             }
             hReadEvent.Set();
         }
@@ -615,14 +641,14 @@ namespace SG20Setting
 
         private async void BtnOpen_Click_Thread()
         {
-            GrpParent.Enabled = false;
-            GrpChild.Enabled = false;
+            EnableGrp(GrpParent, false);
+            EnableGrp(GrpChild, false);
             EnableBtn(BtnChildSetting, false);
             EnableBtn(BtnFirmup, false);
             SetText(TxtMessage, "開始中...");
             try
             {
-                SerialPort.PortName = CmbComPort.GetItemText(CmbComPort.SelectedItem);
+                SerialPort.PortName = (string)Invoke((Func<string>)(() => CmbComPort.GetItemText(CmbComPort.SelectedItem)));
                 SerialPort.BaudRate = 115200;
                 SerialPort.DataBits = 8;
                 SerialPort.Parity = Parity.None;
@@ -641,19 +667,19 @@ namespace SG20Setting
                     GetMode();
                     EnableBtn(BtnClose, true);
                     EnableBtn(BtnParentSetting, true);
-                    GrpParent.Enabled = true;
-                    GrpChild.Enabled = true;
+                    EnableGrp(GrpParent, true);
+                    EnableGrp(GrpChild, true);
                     EnableBtn(BtnOpen, false);
-                    CmbChannel.SelectedIndex = 0;
+                    SetIndex(CmbChannel, 0);
                 }
                 else
                 {
                     SerialPort.Close();
                     EnableBtn(BtnOpen, true);
-                    GrpParent.Enabled = true;
+                    EnableGrp(GrpParent, true);
                     EnableBtn(BtnClose, false);
                     EnableBtn(BtnParentSetting, false);
-                    GrpChild.Enabled = false;
+                    EnableGrp(GrpChild, false);
                     MessageBox.Show("SubGiga入出力ベースボードが見つかりません\nCOMポートを選択しなおしてください");
                 }
             }
@@ -671,8 +697,8 @@ namespace SG20Setting
         }
         private async void BtnClose_Click_Thread()
         {
-            GrpParent.Enabled = false;
-            GrpChild.Enabled = false;
+            EnableGrp(GrpParent, false);
+            EnableGrp(GrpChild, false);
             EnableBtn(BtnChildSetting, false);
             EnableBtn(BtnFirmup, false);
 
@@ -680,8 +706,11 @@ namespace SG20Setting
             f601ACheck = false;
             Thread.Sleep(2000);
 
-            PrgFirmup.Minimum = 0;
-            PrgFirmup.Maximum = 7;
+            Invoke((MethodInvoker)delegate
+            {
+                PrgFirmup.Minimum = 0;
+                PrgFirmup.Maximum = 7;
+            });
             UInt16 i;
             CmdFormat CmdData;
             byte[] Data;
@@ -714,10 +743,10 @@ namespace SG20Setting
                 {
                     DataLength = 8;
                     Data = new byte[DataLength];
-                    for (i = 0; i < CmbMacAdrs.Items.Count; i++)
+                    for (i = 0; i < (int)Invoke((Func<int>)(() => CmbMacAdrs.Items.Count)); i++)
                     {
-                        CmbMacAdrs.SelectedIndex = i;
-                        str = CmbMacAdrs.Items[i].ToString();
+                        SetIndex(CmbMacAdrs, i);
+                        str = (string)Invoke((Func<string>)(() => CmbMacAdrs.Items[i].ToString()));
                         Data[0] = byte.Parse(str.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
                         Data[1] = byte.Parse(str.Substring(3, 2), System.Globalization.NumberStyles.HexNumber);
                         Data[2] = byte.Parse(str.Substring(6, 2), System.Globalization.NumberStyles.HexNumber);
@@ -774,12 +803,12 @@ namespace SG20Setting
             }
             fOpen = false;
             EnableBtn(BtnOpen, true);
-            GrpParent.Enabled = true;
+            EnableGrp(GrpParent, true);
             EnableBtn(BtnClose, false);
             EnableBtn(BtnParentSetting, false);
-            GrpChild.Enabled = false;
+            EnableGrp(GrpChild, false);
             SetText(TxtMessage, "");
-            Close();
+            Invoke(new MethodInvoker(Close));
         }
         private async void BtnClose_Click(object sender, EventArgs e)
         {
@@ -800,7 +829,7 @@ namespace SG20Setting
             SetText(TxtFirmup, "");
 
             MacAdrs = new byte[8];
-            str = CmbMacAdrs.Items[CmbMacAdrs.SelectedIndex].ToString();
+            str = (string)Invoke((Func<string>)(() => CmbMacAdrs.Items[CmbMacAdrs.SelectedIndex].ToString()));
             MacAdrs[0] = byte.Parse(str.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
             MacAdrs[1] = byte.Parse(str.Substring(3, 2), System.Globalization.NumberStyles.HexNumber);
             MacAdrs[2] = byte.Parse(str.Substring(6, 2), System.Globalization.NumberStyles.HexNumber);
@@ -869,15 +898,15 @@ namespace SG20Setting
         }
         private async void BtnParentSetting_Click_Thread()
         {
-            GrpParent.Enabled = false;
-            GrpChild.Enabled = false;
+            EnableGrp(GrpParent, false);
+            EnableGrp(GrpChild, false);
             EnableBtn(BtnChildSetting, false);
             EnableBtn(BtnFirmup, false);
 
             SetText(TxtMessage, "検索中...");
             ClearCmb(CmbMacAdrs);
-            CmbMode.SelectedIndex = -1;
-            CmbChildChannel.SelectedIndex = -1;
+            SetIndex(CmbMode, -1);
+            SetIndex(CmbChildChannel, -1);
             SetText(TxtDeviceName, "SG2000");
             try
             {
@@ -896,17 +925,20 @@ namespace SG20Setting
                 Data = new byte[DataLength];
                 SetText(TxtMode, "PANコーディネータ");
                 Data[0] = 1;
-                Data[1] = (byte)CmbSleep.SelectedIndex;
-                if(CmbChannel.SelectedIndex == -1)
+                Invoke((MethodInvoker)delegate
                 {
-                    CmbChannel.SelectedIndex = 0;
-                    Data[2] = 4;
-                }
-                else
-                {
-                    Data[2] = (byte)(CmbChannel.SelectedIndex + 4);
-                }
-                Data[3] = (byte)(CmbPower.SelectedIndex);
+                    Data[1] = (byte)CmbSleep.SelectedIndex;
+                    if(CmbChannel.SelectedIndex == -1)
+                    {
+                        CmbChannel.SelectedIndex = 0;
+                        Data[2] = 4;
+                    }
+                    else
+                    {
+                        Data[2] = (byte)(CmbChannel.SelectedIndex + 4);
+                    }
+                    Data[3] = (byte)(CmbPower.SelectedIndex);
+                });
 
                 CmdData = new CmdFormat();
                 CmdData.UniqueCode = 0xD0EA83FC;
@@ -956,7 +988,7 @@ namespace SG20Setting
                     if (fResult == true)
                     {
                         b601ACount = 0;
-                        bMax601ACount = byte.Parse(TxtMaxCount.Text);
+                        bMax601ACount = byte.Parse((string)Invoke((Func<string>)(() => TxtMaxCount.Text)));
 
                         DataLength = 1;
                         Data = new byte[DataLength];
@@ -969,7 +1001,7 @@ namespace SG20Setting
                         if (fResult == false)
                         {
                             b601ACount = 0;
-                            bMax601ACount = byte.Parse(TxtMaxCount.Text);
+                            bMax601ACount = byte.Parse((string)Invoke((Func<string>)(() => TxtMaxCount.Text)));
 
                             DataLength = 1;
                             Data = new byte[DataLength];
@@ -1216,7 +1248,7 @@ namespace SG20Setting
                                     if (fResult == true)
                                     {
                                         b601ACount = 0;
-                                        bMax601ACount = byte.Parse(TxtMaxCount.Text);
+                                        bMax601ACount = byte.Parse((string)Invoke((Func<string>)(() => TxtMaxCount.Text)));
 
                                         DataLength = 1;
                                         Data = new byte[DataLength];
@@ -1275,24 +1307,24 @@ namespace SG20Setting
                         }
                     }
                 }
-                GrpParent.Enabled = true;
-                GrpChild.Enabled = true;
+                EnableGrp(GrpParent, true);
+                EnableGrp(GrpChild, true);
                 EnableBtn(BtnChildSetting, true);
                 EnableBtn(BtnFirmup, true);
                 if (fResult == false)
                 {
                     EnableBtn(BtnClose, true);
                     EnableBtn(BtnParentSetting, true);
-                    GrpParent.Enabled = true;
-                    GrpChild.Enabled = false;
+                    EnableGrp(GrpParent, true);
+                    EnableGrp(GrpChild, false);
                     EnableBtn(BtnOpen, false);
                     MessageBox.Show("デバイスが見つかりません\nチャンネルを選択しなおしてください");
                 }
             }
             catch(Exception Ex)
             {
-                GrpParent.Enabled = true;
-                GrpChild.Enabled = true;
+                EnableGrp(GrpParent, true);
+                EnableGrp(GrpChild, true);
             }
             SetText(TxtMessage, "");
         }
@@ -1322,11 +1354,11 @@ namespace SG20Setting
             }
             do
             {
-                CmbMode.SelectedIndex = -1;
-                CmbChildChannel.SelectedIndex = -1;
+                SetIndex(CmbMode, -1);
+                SetIndex(CmbChildChannel, -1);
                 SetText(TxtDeviceName, "SG2000");
                 MacAdrs = new byte[8];
-                str = CmbMacAdrs.Items[CmbMacAdrs.SelectedIndex].ToString();
+                str = (string)Invoke((Func<string>)(() => CmbMacAdrs.Items[CmbMacAdrs.SelectedIndex].ToString()));
                 MacAdrs[0] = byte.Parse(str.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
                 MacAdrs[1] = byte.Parse(str.Substring(3, 2), System.Globalization.NumberStyles.HexNumber);
                 MacAdrs[2] = byte.Parse(str.Substring(6, 2), System.Globalization.NumberStyles.HexNumber);
@@ -1336,7 +1368,7 @@ namespace SG20Setting
                 MacAdrs[6] = byte.Parse(str.Substring(18, 2), System.Globalization.NumberStyles.HexNumber);
                 MacAdrs[7] = byte.Parse(str.Substring(21, 2), System.Globalization.NumberStyles.HexNumber);
                 ParentMac = new byte[8];
-                str = TxtMacAdrs.Text;
+                str = (string)Invoke((Func<string>)(() => TxtMacAdrs.Text));
                  ParentMac[0] = byte.Parse(str.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
                 ParentMac[1] = byte.Parse(str.Substring(3, 2), System.Globalization.NumberStyles.HexNumber);
                 ParentMac[2] = byte.Parse(str.Substring(6, 2), System.Globalization.NumberStyles.HexNumber);
@@ -1395,22 +1427,22 @@ namespace SG20Setting
                 {
                     if(readbuf[46] == 2)
                     {
-                        CmbMode.SelectedIndex = 0;
+                        SetIndex(CmbMode, 0);
                     }
                     else
                     {
                         if(readbuf[46] == 3)
                         {
-                            CmbMode.SelectedIndex = 1;
+                            SetIndex(CmbMode, 1);
                         }
                     }
-                    CmbChildChannel.SelectedIndex = readbuf[47] - 4;
+                    SetIndex(CmbChildChannel, readbuf[47] - 4);
 
                     fResult = true;
 
                     byte[] DeviceName = new byte[32];
                     Array.Copy(readbuf, 56, DeviceName, 0, 32);
-                    TxtDeviceName.Text = Encoding.GetEncoding("Shift-JIS").GetString(DeviceName);
+                    SetText(TxtDeviceName, Encoding.GetEncoding("Shift-JIS").GetString(DeviceName));
                 }
                 AdminNo++;
                 if (AdminNo == 65535)
@@ -1564,11 +1596,11 @@ namespace SG20Setting
             UInt32 Register;
             string str;
 
-            GrpParent.Enabled = false;
-            GrpChild.Enabled = false;
+            EnableGrp(GrpParent, false);
+            EnableGrp(GrpChild, false);
 
             byte[] MacAdrs = new byte[8];
-            str = CmbMacAdrs.Items[CmbMacAdrs.SelectedIndex].ToString();
+            str = (string)Invoke((Func<string>)(() => CmbMacAdrs.Items[CmbMacAdrs.SelectedIndex].ToString()));
             MacAdrs[0] = byte.Parse(str.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
             MacAdrs[1] = byte.Parse(str.Substring(3, 2), System.Globalization.NumberStyles.HexNumber);
             MacAdrs[2] = byte.Parse(str.Substring(6, 2), System.Globalization.NumberStyles.HexNumber);
@@ -1712,8 +1744,8 @@ namespace SG20Setting
             fFirmup = false;
             SetText(TxtFirmup, "リセットしてください");
             SetProg(PrgFirmup, 0);
-            GrpParent.Enabled = true;
-            GrpChild.Enabled = true;
+            EnableGrp(GrpParent, true);
+            EnableGrp(GrpChild, true);
             MessageBox.Show("ファームアップしました\nアプリケーションを終了してください");
 
         }

@@ -36,8 +36,13 @@ namespace SG20Setting.Tests
             ui = control;
         }
 
-        public FormDriver()
+        // With checkThreads, a control that the form's worker threads touch
+        // without marshalling throws, as under .NET's debugger. Off where a
+        // worker thread shows a message box: Mono's disables the other forms
+        // from that thread.
+        public FormDriver(bool checkThreads = true)
         {
+            Control.CheckForIllegalCrossThreadCalls = checkThreads;
             ManualResetEvent shown = new ManualResetEvent(false);
             Form = (SG20Setting)ui.Invoke((Func<SG20Setting>)(() =>
             {
@@ -47,10 +52,6 @@ namespace SG20Setting.Tests
                 return form;
             }));
             Assert.True(shown.WaitOne(30000), "the form did not show");
-            // As a user waits for the window to be drawn before a click: the
-            // form's worker threads set its controls without marshalling,
-            // which Mono does not survive while it paints.
-            Ui(() => Form.Refresh());
         }
 
         // The stand-in dongle behind the form's serial port.
@@ -75,9 +76,8 @@ namespace SG20Setting.Tests
             return typeof(SG20Setting).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
         }
 
-        // On the UI thread, through a control of the driver's own: Mono may
-        // drop the form's handle for a moment while the form's worker threads
-        // change it.
+        // On the UI thread, through a control of the driver's own, which
+        // outlives the form.
         public T Ui<T>(Func<T> get)
         {
             return (T)ui.Invoke(get);

@@ -58,7 +58,7 @@ namespace SG20Setting.Tests
         [Fact]
         public void Open_on_a_port_with_nothing_attached_shows_not_found()
         {
-            using (FormDriver driver = new FormDriver())
+            using (FormDriver driver = new FormDriver(false))
             {
                 driver.Pick("CmbComPort", "COM1");
                 driver.Click("BtnOpen");
@@ -94,7 +94,7 @@ namespace SG20Setting.Tests
         [Fact]
         public void Search_on_a_channel_without_boards_finds_none()
         {
-            using (FormDriver driver = new FormDriver())
+            using (FormDriver driver = new FormDriver(false))
             {
                 driver.Open();
                 driver.Pick("CmbChannel", "5");
@@ -167,7 +167,7 @@ namespace SG20Setting.Tests
         [Fact]
         public void Firmup_sends_the_file_to_the_board()
         {
-            using (FormDriver driver = new FormDriver())
+            using (FormDriver driver = new FormDriver(false))
             {
                 driver.OpenAndSearch("4");
                 string file = Path.GetTempFileName();
