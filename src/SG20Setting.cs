@@ -685,6 +685,8 @@ namespace SG20Setting
             }
             catch(Exception Ex)
             {
+                EnableGrp(GrpParent, true);
+                MessageBox.Show(Ex.Message);
             }
             SetText(TxtMessage, "");
         }
@@ -1325,6 +1327,8 @@ namespace SG20Setting
             {
                 EnableGrp(GrpParent, true);
                 EnableGrp(GrpChild, true);
+                EnableBtn(BtnParentSetting, true);
+                MessageBox.Show(Ex.Message);
             }
             SetText(TxtMessage, "");
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace SG20Setting.Tests
@@ -68,6 +69,34 @@ namespace SG20Setting.Tests
         }
 
         [Fact]
+        public void Open_on_a_port_that_cannot_be_opened_says_so_and_lets_the_user_choose_again()
+        {
+            // A port still listed whose device is gone.
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM"))
+            {
+                key.SetValue("\\Device\\Gone0", "COM5");
+            }
+            try
+            {
+                using (FormDriver driver = new FormDriver(false))
+                {
+                    driver.Pick("CmbComPort", "COM5");
+                    driver.Click("BtnOpen");
+                    Assert.Contains("COM5", FormDriver.Message(15000));
+                    driver.Open();
+                    Assert.Equal("00:11:22:33:44:55:66:01", driver.Text("TxtMacAdrs"));
+                }
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM"))
+                {
+                    key.DeleteValue("\\Device\\Gone0");
+                }
+            }
+        }
+
+        [Fact]
         public void Search_shows_the_first_boards_settings_and_version()
         {
             using (FormDriver driver = new FormDriver())
@@ -101,6 +130,23 @@ namespace SG20Setting.Tests
                 driver.Click("BtnParentSetting");
                 Assert.StartsWith("デバイスが見つかりません", FormDriver.Message(120000));
                 Assert.Empty(driver.Items("CmbMacAdrs"));
+            }
+        }
+
+        [Fact]
+        public void Search_with_a_count_that_is_not_a_number_says_so_and_can_be_tried_again()
+        {
+            using (FormDriver driver = new FormDriver(false))
+            {
+                driver.Ui(() => driver.Find<TextBox>("TxtMaxCount").Text = "x");
+                driver.Open();
+                driver.Pick("CmbChannel", "4");
+                driver.Click("BtnParentSetting");
+                Assert.NotEqual("", FormDriver.Message(30000));
+
+                driver.Ui(() => driver.Find<TextBox>("TxtMaxCount").Text = "1");
+                driver.Search("4");
+                Assert.Equal("Ver. 1.02", driver.Text("TxtFirmup"));
             }
         }
 
