@@ -1757,7 +1757,7 @@ namespace SG20Setting
         private void BtnFirmup_Click(object sender, EventArgs e)
         {
             openFileDialog.Filter = "files{*.*}|*.*";
-            openFileDialog.InitialDirectory = Application.ExecutablePath;
+            openFileDialog.InitialDirectory = Application.StartupPath;
 
             if (openFileDialog.ShowDialog() == DialogResult.Cancel)
             {
