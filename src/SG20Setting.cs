@@ -177,7 +177,6 @@ namespace SG20Setting
 
         private void OutputString(byte[] pData, ushort DataLength)
         {
-            byte[] str = new byte[1024];
             for (ulong i = 0; i < DataLength; i = i + 16)
             {
                 if (DataLength - i >= 16)
@@ -1782,7 +1781,7 @@ namespace SG20Setting
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
-            //F10キー（シフト、コントロール、オルト）を検看
+            //F10キー（シフト、コントロール、オルト）を検知
             if (keyData == (Keys.F10 | Keys.Shift | Keys.Control | Keys.Alt))
             {
                 label3.Visible = true;
