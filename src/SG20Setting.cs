@@ -131,7 +131,7 @@ namespace SG20Setting
             if (ProgBar.InvokeRequired)
             {
                 SetProgCallback Delegate = new SetProgCallback(SetProg);
-                BeginInvoke(Delegate, new object[] { ProgBar, (int)Val});
+                BeginInvoke(Delegate, new object[] { ProgBar, Val });
             }
             else
             {
@@ -870,11 +870,11 @@ namespace SG20Setting
             Data[17] = 1;
             Data[18] = 0;
             Data[19] = 1;
-            Data[20] = (byte)(((UInt16)DataLength - 22) / 256);
-            Data[21] = (byte)(((UInt16)DataLength - 22) % 256);
+            Data[20] = (byte)((DataLength - 22) / 256);
+            Data[21] = (byte)((DataLength - 22) % 256);
             Data[22] = 0xAA;
-            Data[23] = (byte)(((UInt16)DataLength - 22 - 3) / 256);
-            Data[24] = (byte)(((UInt16)DataLength - 22 - 3) % 256);
+            Data[23] = (byte)((DataLength - 22 - 3) / 256);
+            Data[24] = (byte)((DataLength - 22 - 3) % 256);
             Data[25] = (byte)(AdminNo / 256);
             Data[26] = (byte)(AdminNo % 256);
             Data[27] = 0x22;
@@ -1074,140 +1074,140 @@ namespace SG20Setting
                                     Data[5] = MacAdrs[i + 5];
                                     Data[6] = MacAdrs[i + 6];
                                     Data[7] = MacAdrs[i + 7];
-                                    if ((byte)(Data[0] / 16) < 10)
+                                    if (Data[0] / 16 < 10)
                                     {
-                                        Data[8] = (byte)(0x30 + (byte)(Data[0] / 16));
+                                        Data[8] = (byte)(0x30 + Data[0] / 16);
                                     }
                                     else
                                     {
-                                        Data[8] = (byte)(0x61 + (byte)(Data[0] / 16 - 10));
+                                        Data[8] = (byte)(0x61 + Data[0] / 16 - 10);
                                     }
-                                    if ((byte)(Data[0] % 16) < 10)
+                                    if (Data[0] % 16 < 10)
                                     {
-                                        Data[9] = (byte)(0x30 + (byte)(Data[0] % 16));
+                                        Data[9] = (byte)(0x30 + Data[0] % 16);
                                     }
                                     else
                                     {
-                                        Data[9] = (byte)(0x61 + (byte)(Data[0] % 16 - 10));
+                                        Data[9] = (byte)(0x61 + Data[0] % 16 - 10);
                                     }
 
-                                    if ((byte)(Data[1] / 16) < 10)
+                                    if (Data[1] / 16 < 10)
                                     {
-                                        Data[10] = (byte)(0x30 + (byte)(Data[1] / 16));
+                                        Data[10] = (byte)(0x30 + Data[1] / 16);
                                     }
                                     else
                                     {
-                                        Data[10] = (byte)(0x61 + (byte)(Data[1] / 16 - 10));
+                                        Data[10] = (byte)(0x61 + Data[1] / 16 - 10);
                                     }
-                                    if ((byte)(Data[1] % 16) < 10)
+                                    if (Data[1] % 16 < 10)
                                     {
-                                        Data[11] = (byte)(0x30 + (byte)(Data[1] % 16));
+                                        Data[11] = (byte)(0x30 + Data[1] % 16);
                                     }
                                     else
                                     {
-                                        Data[11] = (byte)(0x61 + (byte)(Data[1] % 16 - 10));
+                                        Data[11] = (byte)(0x61 + Data[1] % 16 - 10);
                                     }
 
-                                    if ((byte)(Data[2] / 16) < 10)
+                                    if (Data[2] / 16 < 10)
                                     {
-                                        Data[12] = (byte)(0x30 + (byte)(Data[2] / 16));
+                                        Data[12] = (byte)(0x30 + Data[2] / 16);
                                     }
                                     else
                                     {
-                                        Data[12] = (byte)(0x61 + (byte)(Data[2] / 16 - 10));
+                                        Data[12] = (byte)(0x61 + Data[2] / 16 - 10);
                                     }
-                                    if ((byte)(Data[2] % 16) < 10)
+                                    if (Data[2] % 16 < 10)
                                     {
-                                        Data[13] = (byte)(0x30 + (byte)(Data[2] % 16));
+                                        Data[13] = (byte)(0x30 + Data[2] % 16);
                                     }
                                     else
                                     {
-                                        Data[13] = (byte)(0x61 + (byte)(Data[2] % 16 - 10));
+                                        Data[13] = (byte)(0x61 + Data[2] % 16 - 10);
                                     }
 
-                                    if ((byte)(Data[3] / 16) < 10)
+                                    if (Data[3] / 16 < 10)
                                     {
-                                        Data[14] = (byte)(0x30 + (byte)(Data[3] / 16));
+                                        Data[14] = (byte)(0x30 + Data[3] / 16);
                                     }
                                     else
                                     {
-                                        Data[14] = (byte)(0x61 + (byte)(Data[3] / 16 - 10));
+                                        Data[14] = (byte)(0x61 + Data[3] / 16 - 10);
                                     }
-                                    if ((byte)(Data[3] % 16) < 10)
+                                    if (Data[3] % 16 < 10)
                                     {
-                                        Data[15] = (byte)(0x30 + (byte)(Data[3] % 16));
+                                        Data[15] = (byte)(0x30 + Data[3] % 16);
                                     }
                                     else
                                     {
-                                        Data[15] = (byte)(0x61 + (byte)(Data[3] % 16 - 10));
+                                        Data[15] = (byte)(0x61 + Data[3] % 16 - 10);
                                     }
 
-                                    if ((byte)(Data[4] / 16) < 10)
+                                    if (Data[4] / 16 < 10)
                                     {
-                                        Data[16] = (byte)(0x30 + (byte)(Data[4] / 16));
+                                        Data[16] = (byte)(0x30 + Data[4] / 16);
                                     }
                                     else
                                     {
-                                        Data[16] = (byte)(0x61 + (byte)(Data[4] / 16 - 10));
+                                        Data[16] = (byte)(0x61 + Data[4] / 16 - 10);
                                     }
-                                    if ((byte)(Data[4] % 16) < 10)
+                                    if (Data[4] % 16 < 10)
                                     {
-                                        Data[17] = (byte)(0x30 + (byte)(Data[4] % 16));
+                                        Data[17] = (byte)(0x30 + Data[4] % 16);
                                     }
                                     else
                                     {
-                                        Data[17] = (byte)(0x61 + (byte)(Data[4] % 16 - 10));
+                                        Data[17] = (byte)(0x61 + Data[4] % 16 - 10);
                                     }
 
-                                    if ((byte)(Data[5] / 16) < 10)
+                                    if (Data[5] / 16 < 10)
                                     {
-                                        Data[18] = (byte)(0x30 + (byte)(Data[5] / 16));
+                                        Data[18] = (byte)(0x30 + Data[5] / 16);
                                     }
                                     else
                                     {
-                                        Data[18] = (byte)(0x61 + (byte)(Data[5] / 16 - 10));
+                                        Data[18] = (byte)(0x61 + Data[5] / 16 - 10);
                                     }
-                                    if ((byte)(Data[5] % 16) < 10)
+                                    if (Data[5] % 16 < 10)
                                     {
-                                        Data[19] = (byte)(0x30 + (byte)(Data[5] % 16));
+                                        Data[19] = (byte)(0x30 + Data[5] % 16);
                                     }
                                     else
                                     {
-                                        Data[19] = (byte)(0x61 + (byte)(Data[5] % 16 - 10));
+                                        Data[19] = (byte)(0x61 + Data[5] % 16 - 10);
                                     }
 
-                                    if ((byte)(Data[6] / 16) < 10)
+                                    if (Data[6] / 16 < 10)
                                     {
-                                        Data[20] = (byte)(0x30 + (byte)(Data[6] / 16));
+                                        Data[20] = (byte)(0x30 + Data[6] / 16);
                                     }
                                     else
                                     {
-                                        Data[20] = (byte)(0x61 + (byte)(Data[6] / 16 - 10));
+                                        Data[20] = (byte)(0x61 + Data[6] / 16 - 10);
                                     }
-                                    if ((byte)(Data[6] % 16) < 10)
+                                    if (Data[6] % 16 < 10)
                                     {
-                                        Data[21] = (byte)(0x30 + (byte)(Data[6] % 16));
+                                        Data[21] = (byte)(0x30 + Data[6] % 16);
                                     }
                                     else
                                     {
-                                        Data[21] = (byte)(0x61 + (byte)(Data[6] % 16 - 10));
+                                        Data[21] = (byte)(0x61 + Data[6] % 16 - 10);
                                     }
 
-                                    if ((byte)(Data[7] / 16) < 10)
+                                    if (Data[7] / 16 < 10)
                                     {
-                                        Data[22] = (byte)(0x30 + (byte)(Data[7] / 16));
+                                        Data[22] = (byte)(0x30 + Data[7] / 16);
                                     }
                                     else
                                     {
-                                        Data[22] = (byte)(0x61 + (byte)(Data[7] / 16 - 10));
+                                        Data[22] = (byte)(0x61 + Data[7] / 16 - 10);
                                     }
-                                    if ((byte)(Data[7] % 16) < 10)
+                                    if (Data[7] % 16 < 10)
                                     {
-                                        Data[23] = (byte)(0x30 + (byte)(Data[7] % 16));
+                                        Data[23] = (byte)(0x30 + Data[7] % 16);
                                     }
                                     else
                                     {
-                                        Data[23] = (byte)(0x61 + (byte)(Data[7] % 16 - 10));
+                                        Data[23] = (byte)(0x61 + Data[7] % 16 - 10);
                                     }
 
                                     CmdData = new CmdFormat();
@@ -1411,11 +1411,11 @@ namespace SG20Setting
                 Data[17] = 1;
                 Data[18] = 0;
                 Data[19] = 1;
-                Data[20] = (byte)(((UInt16)DataLength - 22) / 256);
-                Data[21] = (byte)(((UInt16)DataLength - 22) % 256);
+                Data[20] = (byte)((DataLength - 22) / 256);
+                Data[21] = (byte)((DataLength - 22) % 256);
                 Data[22] = 0xAA;
-                Data[23] = (byte)(((UInt16)DataLength - 22 - 3) / 256);
-                Data[24] = (byte)(((UInt16)DataLength - 22 - 3) % 256);
+                Data[23] = (byte)((DataLength - 22 - 3) / 256);
+                Data[24] = (byte)((DataLength - 22 - 3) % 256);
                 Data[25] = (byte)(AdminNo / 256);
                 Data[26] = (byte)(AdminNo % 256);
                 Data[27] = 0x21;
@@ -1457,7 +1457,7 @@ namespace SG20Setting
                 {
                     break;
                 }
-                System.Threading.Thread.Sleep(500);
+                Thread.Sleep(500);
                 j++;
             } while (j < 3);
         }
@@ -1546,11 +1546,11 @@ namespace SG20Setting
             Data[17] = 1;
             Data[18] = 0;
             Data[19] = 1;
-            Data[20] = (byte)(((UInt16)DataLength - 22) / 256);
-            Data[21] = (byte)(((UInt16)DataLength - 22) % 256);
+            Data[20] = (byte)((DataLength - 22) / 256);
+            Data[21] = (byte)((DataLength - 22) % 256);
             Data[22] = 0xAA;
-            Data[23] = (byte)(((UInt16)DataLength - 22 - 3) / 256);
-            Data[24] = (byte)(((UInt16)DataLength - 22 - 3) % 256);
+            Data[23] = (byte)((DataLength - 22 - 3) / 256);
+            Data[24] = (byte)((DataLength - 22 - 3) % 256);
             Data[25] = (byte)(AdminNo / 256);
             Data[26] = (byte)(AdminNo % 256);
             Data[27] = 0x20;
@@ -1650,11 +1650,11 @@ namespace SG20Setting
             Data[17] = 1;
             Data[18] = 0;
             Data[19] = 1;
-            Data[20] = (byte)(((UInt16)DataLength - 22) / 256);
-            Data[21] = (byte)(((UInt16)DataLength - 22) % 256);
+            Data[20] = (byte)((DataLength - 22) / 256);
+            Data[21] = (byte)((DataLength - 22) % 256);
             Data[22] = 0xAA;
-            Data[23] = (byte)(((UInt16)DataLength - 22 - 3) / 256);
-            Data[24] = (byte)(((UInt16)DataLength - 22 - 3) % 256);
+            Data[23] = (byte)((DataLength - 22 - 3) / 256);
+            Data[24] = (byte)((DataLength - 22 - 3) % 256);
             Data[25] = (byte)(AdminNo / 256);
             Data[26] = (byte)(AdminNo % 256);
             Data[27] = 0x26;
@@ -1734,11 +1734,11 @@ namespace SG20Setting
                 SetProg(PrgFirmup, (int)i);
                 if(i == 0)
                 { 
-                    System.Threading.Thread.Sleep(1500);
+                    Thread.Sleep(1500);
                 }
                 else
                 {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
 
                 i = i + size;
@@ -1771,7 +1771,7 @@ namespace SG20Setting
             }
             Istream.Read(FileData, 0, (int)FileSize);
             Istream.Close();
-            PrgFirmup.Minimum = (Int32)0;
+            PrgFirmup.Minimum = 0;
             PrgFirmup.Maximum = (Int32)FileSize;
 
             Thread Thread = new Thread(BtnFirmup_Click_Thread);
