@@ -454,7 +454,7 @@ namespace SG20Setting
         bool SerialPort_DataSend(CmdFormat CmdData, byte[] Data, UInt32 DataLength)
         {
             int i;
-            byte[] pHeader = new byte[4096];
+            byte[] pFrame = new byte[4096];
             byte b = 0;
             bool fResult = false;
 
@@ -466,39 +466,39 @@ namespace SG20Setting
 
             if (CmdData.Length > 0)
             {
-                pHeader[0] = (byte)(CmdData.UniqueCode / 256 / 256 / 256);
-                pHeader[1] = (byte)(CmdData.UniqueCode / 256 / 256);
-                pHeader[2] = (byte)(CmdData.UniqueCode / 256);
-                pHeader[3] = (byte)(CmdData.UniqueCode % 256);
-                pHeader[4] = (byte)(CmdData.CommandCode / 256);
-                pHeader[5] = (byte)(CmdData.CommandCode % 256);
-                pHeader[6] = (byte)(CmdData.Length / 256);
-                pHeader[7] = (byte)(CmdData.Length % 256);
+                pFrame[0] = (byte)(CmdData.UniqueCode / 256 / 256 / 256);
+                pFrame[1] = (byte)(CmdData.UniqueCode / 256 / 256);
+                pFrame[2] = (byte)(CmdData.UniqueCode / 256);
+                pFrame[3] = (byte)(CmdData.UniqueCode % 256);
+                pFrame[4] = (byte)(CmdData.CommandCode / 256);
+                pFrame[5] = (byte)(CmdData.CommandCode % 256);
+                pFrame[6] = (byte)(CmdData.Length / 256);
+                pFrame[7] = (byte)(CmdData.Length % 256);
                 CmdData.HeaderChkSum = 0;
                 for (i = 0; i < 8; i++)
                 {
-                    CmdData.HeaderChkSum = (UInt16)(CmdData.HeaderChkSum + pHeader[i]);
+                    CmdData.HeaderChkSum = (UInt16)(CmdData.HeaderChkSum + pFrame[i]);
                 }
-                pHeader[8] = (byte)(CmdData.HeaderChkSum / 256);
-                pHeader[9] = (byte)(CmdData.HeaderChkSum % 256);
+                pFrame[8] = (byte)(CmdData.HeaderChkSum / 256);
+                pFrame[9] = (byte)(CmdData.HeaderChkSum % 256);
                 CmdData.DataChkSum = 0;
                 for (i = 0; i < DataLength; i++)
                 {
                     CmdData.DataChkSum = (UInt16)(CmdData.DataChkSum + Data[i]);
                 }
-                pHeader[10] = (byte)(CmdData.DataChkSum / 256);
-                pHeader[11] = (byte)(CmdData.DataChkSum % 256);
+                pFrame[10] = (byte)(CmdData.DataChkSum / 256);
+                pFrame[11] = (byte)(CmdData.DataChkSum % 256);
                 b = 12;
             }
 
             for (i = 0; i < DataLength; i++)
             {
-                pHeader[b + i] = Data[i];
+                pFrame[b + i] = Data[i];
             }
 
-            SerialPort.Write(pHeader, 0, b + (Int32)DataLength);
+            SerialPort.Write(pFrame, 0, b + (Int32)DataLength);
 
-            OutputString(pHeader, (ushort)(b+DataLength));
+            OutputString(pFrame, (ushort)(b+DataLength));
 
             if ((CmdData.CommandCode != 0x25) && (CmdData.CommandCode != 0xD3))
             {
@@ -1596,7 +1596,7 @@ namespace SG20Setting
             byte[] Data;
             UInt32 DataLength;
             UInt32 i, j, k;
-            UInt32 Register;
+            UInt32 BlockLength;
             string str;
 
             EnableGrp(GrpParent, false);
@@ -1688,8 +1688,8 @@ namespace SG20Setting
                 {
                     j = size;
                 }
-                Register = 22 + j;
-                Data = new byte[Register];
+                BlockLength = 22 + j;
+                Data = new byte[BlockLength];
                 Data[0] = 0xFE;
                 Data[1] = 0x80;
                 Data[2] = 0;
@@ -1727,8 +1727,8 @@ namespace SG20Setting
                 CmdData = new CmdFormat();
                 CmdData.UniqueCode = 0xD0EA83FC;
                 CmdData.CommandCode = 0x0008;
-                CmdData.Length = (UInt16)(4 + Register);
-                SerialPort_DataSend(CmdData, Data, Register);
+                CmdData.Length = (UInt16)(4 + BlockLength);
+                SerialPort_DataSend(CmdData, Data, BlockLength);
                 hReadEvent.Set();
 
                 SetProg(PrgFirmup, (int)i);
